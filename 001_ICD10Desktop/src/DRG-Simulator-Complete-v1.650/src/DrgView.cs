@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+internal class DrgCartItem
+{
+    public string Kind;
+    public string Code;
+    public string Description;
+}

@@ -1,0 +1,1 @@
+internal class BackupInput {public string Path,Name;public BackupParts Parts;}
