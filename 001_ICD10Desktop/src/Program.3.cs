@@ -64,15 +64,15 @@ internal static class ReadImportTests {
       var marker="DB_IMPORT_"+Guid.NewGuid().ToString("N");
       using(var db=new SqliteDb(personalDb))db.Query("INSERT INTO departments VALUES(?)",marker);
       var beforeJournal=JournalContent();
-      var zip=DbImport.Import(personalDb);
+      var zip=SelectedBackup.Import(new[]{personalDb});
       using(var db=new SqliteDb(AppData.Personal))if(db.Query("SELECT name FROM departments WHERE name=?",marker).Rows.Count!=1)throw new Exception("Import did not apply source DB");
       if(beforeJournal!=JournalContent())throw new Exception("Personal import changed journal data");
       if(!File.Exists(zip))throw new Exception("Missing pre-import backup");
       output.AppendLine("PASS: DB import applies personal database, preserves journal, retains pre-import ZIP");
-      var journalDb=Path.Combine(temp,"journal.db");SqliteDb.CopySnapshot(AppData.Journal,journalDb);DbImport.Import(journalDb);
+      var journalDb=Path.Combine(temp,"journal.db");SqliteDb.CopySnapshot(AppData.Journal,journalDb);SelectedBackup.Import(new[]{journalDb});
       output.AppendLine("PASS: journal DB import and paired restore");
       var bad=Path.Combine(temp,"bad.db");File.WriteAllText(bad,"not SQLite");
-      bool rejected=false;try{DbImport.Import(bad);}catch{rejected=true;}
+      bool rejected=false;try{SelectedBackup.Import(new[]{bad});}catch{rejected=true;}
       if(!rejected)throw new Exception("Invalid DB accepted");
       output.AppendLine("PASS: invalid DB rejected");
     } catch(Exception ex) {

@@ -1,3 +1,4 @@
+using ICD10;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+using ICD10;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -33,7 +34,7 @@ class BackupDialog: Form{
  bool CloseEditors(){foreach(var e in Application.OpenForms.Cast<Form>().OfType<HtmlEditorForm>().ToArray()){e.Close();if(!e.IsDisposed)return false;}return true;}
  void RefreshViews(){foreach(var main in Application.OpenForms.Cast<Form>().OfType<MainForm>())RefreshControl(main);}
  void RefreshControl(Control control){if(control is JournalView j)j.RefreshData(); if(control is PersonalView p)p.RefreshData(); if(control is PcsFavoritesView c)c.RefreshData(); foreach(Control child in control.Controls)RefreshControl(child);}
- Button CreateDbImportButton(){var button=new Button{Text="直接從 DB 匯入…",AutoSize=true};button.Click+=(s,e)=>{try{using var picker=new OpenFileDialog{Filter="SQLite 資料庫|*.db;*.sqlite;*.sqlite3",Title="選擇期刊或個人資料 DB（可複選）",Multiselect=true};if(picker.ShowDialog(this)!=DialogResult.OK)return;BackupParts parts=SelectedBackup.PartsOf(picker.FileNames);if(!ConfirmImport(SelectedBackup.Label(parts),string.Join("\r\n",picker.FileNames)))return;if(!CloseEditors())return;string before=DbImport.ImportMany(picker.FileNames);RefreshViews();status.Text="DB 匯入完成："+SelectedBackup.Label(parts)+"\r\n匯入前備份："+before;}catch(Exception ex){MessageBox.Show(this,ex.Message,"DB 匯入未完成");}};return button;}
+ Button CreateDbImportButton(){var button=new Button{Text="直接從 DB 匯入…",AutoSize=true};button.Click+=(s,e)=>{try{using var picker=new OpenFileDialog{Filter="SQLite 資料庫|*.db;*.sqlite;*.sqlite3",Title="選擇期刊或個人資料 DB（可複選）",Multiselect=true};if(picker.ShowDialog(this)!=DialogResult.OK)return;BackupParts parts=SelectedBackup.PartsOf(picker.FileNames);if(!ConfirmImport(SelectedBackup.Label(parts),string.Join("\r\n",picker.FileNames)))return;if(!CloseEditors())return;string before=SelectedBackup.Import(picker.FileNames);RefreshViews();status.Text="DB 匯入完成："+SelectedBackup.Label(parts)+"\r\n匯入前備份："+before;}catch(Exception ex){MessageBox.Show(this,ex.Message,"DB 匯入未完成");}};return button;}
 }
 static class BackupService{
  public static readonly string[] Names={"journal_article.db","personal.db"};

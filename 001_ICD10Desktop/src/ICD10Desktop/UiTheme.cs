@@ -19,7 +19,7 @@ internal static class UiTheme
         return new Font("Microsoft JhengHei UI", 10, FontStyle.Regular);
     }
 
-    public static Label Label(string text, bool heading)
+    public static Label Label(string text, bool heading = false)
     {
         var label = new Label();
         label.Text = text;

@@ -45,7 +45,7 @@ class HtmlEditorForm : Form
         bottomBar.BringToFront();
 
     }
-    public HtmlEditorForm(DataRow record,string initialHtml,string title,Action onSaved)
+    public HtmlEditorForm(DataRow record,string initialHtml,string title,Action onSaved=null)
     {
         note=record;mode="note";after=onSaved;Setup();
         Shown+= async delegate{
