@@ -372,7 +372,7 @@ internal class IndexView : UserControl {
         }
         tree.BeginUpdate();
         try {
-            tree.Nodes.Clear(); nodes.Clear(); letters.Clear();
+            tree.Nodes.Clear(); tree.SelectedNode = null; nodes.Clear(); letters.Clear();
             // A structured, collapsed branch stays much more usable than an
             // overwhelming flat list of every dependent eight-level row.
             foreach (var n in roots.Take(500)) tree.Nodes.Add(Make(n));
