@@ -16,7 +16,7 @@ static class Desktop
     {
         string root = Path.Combine(Path.GetTempPath(), "icd10-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
-        foreach (string file in new[] { "ICD10_CM.db", "journal_article.xml", "cc_list.txt" })
+        foreach (string file in new[] { "ICD10_CM.db", "ICD10_PCS.db", "journal_article.xml", "cc_list.txt" })
             File.Copy(Path.Combine(Program, file), Path.Combine(root, file));
         AppData.Root = root;
         global::Program.Db = Path.Combine(root, "ICD10_CM.db");
@@ -50,6 +50,24 @@ static class Desktop
             if (child is T) yield return (T)child;
             foreach (T item in All<T>(child)) yield return item;
         }
+    }
+
+    // Answers the next window that matches (a dialog opened with ShowDialog, or a MessageBox) from inside its modal loop.
+    public static void OnWindow(Func<Form, bool> match, Action<Form> answer)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += delegate {
+            var form = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
+            if (form == null) return;
+            timer.Stop(); timer.Dispose();
+            answer(form);
+        };
+        timer.Start();
+    }
+
+    public static void Press(Control root, string text)
+    {
+        All<Button>(root).First(b => b.Text == text).PerformClick();
     }
 
     public static void Pump(Func<bool> done, int seconds = 20)

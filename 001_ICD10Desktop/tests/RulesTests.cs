@@ -53,3 +53,55 @@ public class RulesTests
         Assert.Equal("<p>糖尿病 <b>E11.9</b></p>", File.ReadAllText(target, Encoding.UTF8));
     }
 }
+
+public class FavouriteRulesTests
+{
+    static string Refusal(Action action) { return Assert.ThrowsAny<Exception>(action).Message; }
+
+    [Fact]
+    public void PcsFavouriteCodesMustBeCompleteKnownAndAreKeptOnceInOrder()
+    {
+        Desktop.FreshData();
+        Assert.Equal(new[] { "02163Z7", "0016070" }, PcsFavoritesStore.CheckCodes(" 02163z7，0016070；02163Z7\n"));
+        Assert.Equal("術式至少需要一筆完整 PCS 代碼。", Refusal(() => PcsFavoritesStore.CheckCodes(" ,; ")));
+        Assert.Equal("不是目前 PCS 資料庫中的完整七碼：0016", Refusal(() => PcsFavoritesStore.CheckCodes("0016070 0016")));
+        Assert.Equal("不是目前 PCS 資料庫中的完整七碼：0016079", Refusal(() => PcsFavoritesStore.CheckCodes("0016079")));
+    }
+
+    [Fact]
+    public void PcsFavouriteSetsRefuseBlankTitlesDuplicatesAndStaleEdits()
+    {
+        Desktop.FreshData();
+        long id = PcsFavoritesStore.Save(null, " ", " 腦室分流 ", "0016070", "");
+        DataRow saved = PcsFavoritesStore.Read(id);
+        Assert.Equal("未分類", saved["department"]);
+        Assert.Equal("請輸入項目或術式名稱。", Refusal(() => PcsFavoritesStore.Save(null, "", " ", "0016070", "")));
+        Assert.Equal("同科別已有此術式名稱；可選擇加入現有術式。", Refusal(() => PcsFavoritesStore.Save(null, "未分類", "腦室分流", "00160J6", "")));
+        PcsFavoritesStore.Save(saved, "神經外科", "腦室分流", "00160J6 0016070", "V-P");
+        Assert.Equal(new[] { "00160J6", "0016070" }, PcsFavoritesStore.Codes(id));
+        Assert.Equal("術式已被其他視窗修改，請重新載入。", Refusal(() => PcsFavoritesStore.Save(saved, "神經外科", "腦室分流", "0016070", "")));
+        Assert.Equal(1, PcsFavoritesStore.List("神經外科", "v-p 00160j6").Rows.Count);
+        Assert.Equal(0, PcsFavoritesStore.List("未分類", "").Rows.Count);
+    }
+
+    [Fact]
+    public void CmFavouritesRefuseUnknownIncompleteDuplicateAndDepartmentlessCodes()
+    {
+        Desktop.FreshData();
+        Assert.Equal("E11.9", PersonalStore.Read("favorites", PersonalStore.SaveFavorite(null, "內分泌科", " e119 ", ""))["code"]);
+        Assert.Equal("不存在的 ICD 代碼：E11.99", Refusal(() => PersonalStore.SaveFavorite(null, "內分泌科", "E1199", "")));
+        Assert.Equal("請先選擇完整子碼。", Refusal(() => PersonalStore.SaveFavorite(null, "內分泌科", "E11", "")));
+        Assert.Equal("請輸入科別。", Refusal(() => PersonalStore.SaveFavorite(null, " ", "E11.65", "")));
+        Assert.Equal("同科別已有此代碼。", Refusal(() => PersonalStore.SaveFavorite(null, "內分泌科", "E11.9", "")));
+        PersonalStore.SaveFavorite(null, "家醫科", "E11.9", "");
+    }
+
+    [Fact]
+    public void PcsOptionsOfferOnlyValuesThatLeadToCodes()
+    {
+        Desktop.FreshData();
+        Assert.Equal(new[] { "0 Coronary Artery, One Artery", "6 Atrium, Right" }, PcsStore.Options(3, "021").Rows.Cast<DataRow>().Select(r => (string)r[0]).ToArray());
+        Assert.Equal(new[] { "0 Open", "3 Percutaneous" }, PcsStore.Options(4, "0216").Rows.Cast<DataRow>().Select(r => (string)r[0]).ToArray());
+        Assert.Equal(new[] { "0 Nasopharynx", "6 Peritoneal Cavity" }, PcsStore.Options(6, "00160J").Rows.Cast<DataRow>().Select(r => (string)r[0]).ToArray());
+    }
+}

@@ -75,7 +75,7 @@ internal class PcsFavoritesView : UserControl
     }
     void ShowSet()
     {
-        items.Rows.Clear(); memo.Clear(); DataRow row = Selected(); if (row == null) return;
+        if (Disposing) return; items.Rows.Clear(); memo.Clear(); DataRow row = Selected(); if (row == null) return;
         foreach (string code in PcsFavoritesStore.Codes(Convert.ToInt64(row["id"])))
         {
             DataRow pcs = PcsStore.Read(code); items.Rows.Add(code, pcs == null ? "目前 PCS 資料庫未收錄，請核對版本。" : AppData.S(pcs["longdes"]));
