@@ -18,6 +18,8 @@ static class Desktop
         Directory.CreateDirectory(root);
         foreach (string file in new[] { "ICD10_CM.db", "ICD10_PCS.db", "journal_article.xml", "cc_list.txt" })
             File.Copy(Path.Combine(Program, file), Path.Combine(root, file));
+        Directory.CreateDirectory(Path.Combine(root, "DRGSimulator"));
+        File.Copy(Path.Combine(Program, "DRGSimulator", "DRGSimulator.exe"), Path.Combine(root, "DRGSimulator", "DRGSimulator.exe"));
         AppData.Root = root;
         global::Program.Db = Path.Combine(root, "ICD10_CM.db");
         AppData.Init();
