@@ -30,16 +30,16 @@ internal static class CcMarker
 
     public static void DrawNode(object sender, DrawTreeNodeEventArgs e)
     {
-        if (e.Node.Name != "cc") { e.DrawDefault = true; return; }
         var tree = (TreeView)sender;
-        bool selected = (e.State & TreeNodeStates.Selected) != 0;
-        string text = e.Node.Text.Substring(0, e.Node.Text.Length - 4);
+        bool cc = e.Node.Name == "cc", selected = (e.State & TreeNodeStates.Selected) != 0;
+        string text = cc ? e.Node.Text.Substring(0, e.Node.Text.Length - 4) : e.Node.Text;
         var flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding;
         var area = new Rectangle(e.Bounds.X, e.Bounds.Y, TextRenderer.MeasureText(e.Graphics, text, tree.Font,
             new Size(int.MaxValue, e.Bounds.Height), flags).Width, e.Bounds.Height);
         using (var brush = new SolidBrush(selected ? SystemColors.Highlight : tree.BackColor))
             e.Graphics.FillRectangle(brush, area);
         TextRenderer.DrawText(e.Graphics, text, tree.Font, area, selected ? SystemColors.HighlightText : e.Node.ForeColor, flags);
+        if (!cc) return;
         var badge = new Rectangle(area.Right + 5, e.Bounds.Y + 1, TextRenderer.MeasureText("CC", tree.Font).Width + 8, e.Bounds.Height - 2);
         using (var brush = new SolidBrush(BadgeColor))
             e.Graphics.FillRectangle(brush, badge);
