@@ -36,6 +36,11 @@ static class Desktop
         return form;
     }
 
+    public static T Field<T>(object owner, string name)
+    {
+        return (T)owner.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(owner);
+    }
+
     public static T View<T>(MainForm form, string title) where T : Control
     {
         var tabs = form.Controls.OfType<WorkspaceTabs>().Single();

@@ -10,14 +10,9 @@ using Xunit;
 
 public class DrgTests
 {
-    static T Field<T>(object owner, string name)
-    {
-        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-    }
-
     static string[][] Cart(DrgView drg)
     {
-        return Field<DataGridView>(drg, "grid").Rows.Cast<DataGridViewRow>().Select(r => new[] { (string)r.Cells[0].Value, (string)r.Cells[1].Value }).ToArray();
+        return Desktop.Field<DataGridView>(drg, "grid").Rows.Cast<DataGridViewRow>().Select(r => new[] { (string)r.Cells[0].Value, (string)r.Cells[1].Value }).ToArray();
     }
 
     [Fact]
@@ -27,26 +22,26 @@ public class DrgTests
         try
         {
             var codes = Desktop.View<SearchView>(form, "代碼與中英文");
-            var status = Field<Label>(codes, "status");
-            Desktop.Type(Field<TextBox>(codes, "query"), "E11.9");
+            var status = Desktop.Field<Label>(codes, "status");
+            Desktop.Type(Desktop.Field<TextBox>(codes, "query"), "E11.9");
             Desktop.Pump(() => status.Text.StartsWith("查到"));
             var add = Desktop.All<Button>(codes).Single(b => b.Text == "加入 DRG 檢覈");
             add.PerformClick();
-            Desktop.Type(Field<TextBox>(codes, "query"), "E11.00");
+            Desktop.Type(Desktop.Field<TextBox>(codes, "query"), "E11.00");
             Desktop.Pump(() => status.Text == "查到 1 筆。");
             add.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "加入次診斷").PerformClick();
             var pcs = Desktop.View<PcsWorkspace>(form, "PCS 查詢");
             var classic = (PcsClassicView)((TabControl)pcs.Controls[0]).TabPages[0].Controls[0];
-            Desktop.Pump(() => Field<TreeView>(classic, "tree").Nodes.Count > 0);
+            Desktop.Pump(() => Desktop.Field<TreeView>(classic, "tree").Nodes.Count > 0);
             classic.SelectTerm("Balloon atrial septostomy (BAS)");
             Desktop.Press(classic, "加入 DRG 檢覈");
             var drg = Desktop.View<DrgView>(form, "DRG 檢覈（3）");
             Assert.Equal(new[] { new[] { "主診斷", "E11.9" }, new[] { "次診斷", "E11.00" }, new[] { "手術／處置", "02163Z7" } }, Cart(drg));
-            Field<Dictionary<string, TextBox>>(drg, "fields")["age"].Text = "67";
+            Desktop.Field<Dictionary<string, TextBox>>(drg, "fields")["age"].Text = "67";
             Desktop.Press(drg, "開始試算");
-            var result = Field<TabPage>(drg, "resultPage");
-            Desktop.Pump(() => result.Text == "試算結果" && Field<Button>(drg, "calculate").Enabled, 40);
-            Assert.False(Field<Label>(drg, "loading").Visible);
+            var result = Desktop.Field<TabPage>(drg, "resultPage");
+            Desktop.Pump(() => result.Text == "試算結果" && Desktop.Field<Button>(drg, "calculate").Enabled, 40);
+            Assert.False(Desktop.Field<Label>(drg, "loading").Visible);
             var receiver = Process.GetProcessById(DrgBridge.ReceiverId);
             form.Close();
             Assert.True(receiver.WaitForExit(10000));
@@ -94,7 +89,7 @@ public class DrgRulesTests
             drg.Add("PCS", "0016070", "auto");
             Assert.Equal("請先加入至少一筆完整 CM 主診斷。", Refusal(() => drg.Snapshot()));
             drg.Add("CM", "E11.9", "auto");
-            var fields = (Dictionary<string, TextBox>)typeof(DrgView).GetField("fields", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(drg);
+            var fields = Desktop.Field<Dictionary<string, TextBox>>(drg, "fields");
             fields["discharge"].Text = "A1";
             fields["birth_weight_g"].Text = "-5";
             Assert.Equal("年齡、日齡與體重請填非負整數。", Refusal(() => drg.Snapshot()));

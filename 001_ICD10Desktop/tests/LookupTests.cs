@@ -10,18 +10,13 @@ using Xunit;
 
 public class LookupTests
 {
-    static T Field<T>(object owner, string name)
-    {
-        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-    }
-
     static DataTable Search(SearchView view, string text)
     {
-        var status = Field<Label>(view, "status");
+        var status = Desktop.Field<Label>(view, "status");
         status.Text = "";
-        Desktop.Type(Field<TextBox>(view, "query"), text);
+        Desktop.Type(Desktop.Field<TextBox>(view, "query"), text);
         Desktop.Pump(() => status.Text.StartsWith("查到") || status.Text.StartsWith("顯示前"));
-        return (DataTable)Field<DataGridView>(view, "grid").DataSource;
+        return (DataTable)Desktop.Field<DataGridView>(view, "grid").DataSource;
     }
 
     [Fact]
@@ -57,10 +52,10 @@ public class LookupTests
             var rows = Search(view, "diabetes");
             Assert.Contains(rows.Rows.Cast<DataRow>(), r => (string)r["code"] == "E11.9");
             Assert.Equal("CC", rows.Select("code='E11.00'")[0]["CC"]);
-            Assert.Contains("第一型糖尿病", Field<TextBox>(view, "detail").Text);
+            Assert.Contains("第一型糖尿病", Desktop.Field<TextBox>(view, "detail").Text);
             Assert.Contains(Search(view, "結核").Rows.Cast<DataRow>(), r => (string)r["code"] == "A15.0");
             Assert.Equal(0, Search(view, "no such disease").Rows.Count);
-            Assert.Equal("沒有符合的資料。", Field<TextBox>(view, "detail").Text);
+            Assert.Equal("沒有符合的資料。", Desktop.Field<TextBox>(view, "detail").Text);
             Assert.True(Search(view, "").Rows.Count > 50);
             view.VerifyView("E11.9");
         }
@@ -72,11 +67,11 @@ public class LookupTests
         using (var form = Desktop.Open())
         {
             var view = Desktop.View<IndexView>(form, "診斷 Index");
-            var status = Field<Label>(view, "status");
+            var status = Desktop.Field<Label>(view, "status");
             Desktop.Pump(() => status.Text.StartsWith("已載入"));
-            Desktop.Type(Field<TextBox>(view, "query"), "glaucoma capsular");
+            Desktop.Type(Desktop.Field<TextBox>(view, "query"), "glaucoma capsular");
             Assert.StartsWith("符合 2 筆／1 個主詞", status.Text);
-            Desktop.Type(Field<TextBox>(view, "query"), "nonexistent");
+            Desktop.Type(Desktop.Field<TextBox>(view, "query"), "nonexistent");
             Assert.StartsWith("符合 0 筆", status.Text);
             view.VerifyView("Diabetes");
             view.VerifySee();
