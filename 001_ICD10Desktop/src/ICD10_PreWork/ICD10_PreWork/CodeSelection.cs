@@ -211,7 +211,7 @@ class CodeSelectionPanel : Panel
         codeLabel.AutoSize = false;
         codeLabel.Dock = DockStyle.Fill;
         codeLabel.TextAlign = ContentAlignment.MiddleLeft;
-        codeLabel.MinimumSize = new Size(0, 40);
+        codeLabel.MinimumSize = new Size(0, 48);
         StyleAction(copyCode, false);
         StyleAction(addDrg, true);
         copyCode.Anchor = AnchorStyles.Right;
