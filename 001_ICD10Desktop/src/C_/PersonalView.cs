@@ -143,7 +143,7 @@ internal class FavoriteEditor : Form
         layout.Controls.Add(match, 0, 1); layout.Controls.Add(code, 1, 1); layout.Controls.Add(name, 1, 2);
         layout.Controls.Add(new Label { Text = "完整子碼" }, 0, 3); layout.Controls.Add(children, 1, 3);
         layout.Controls.Add(new Label { Text = "備註" }, 0, 4); layout.Controls.Add(memo, 1, 4); layout.Controls.Add(cancel, 0, 6); layout.Controls.Add(save, 1, 6);
-        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 90)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 90)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42)); layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
         Controls.Add(layout);
         match.Click += (s, e) => Match(); code.Leave += (s, e) => Match();
         code.TextChanged += (s, e) => { if (!checking) verified = ""; };

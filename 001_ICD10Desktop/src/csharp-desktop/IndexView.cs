@@ -602,7 +602,7 @@ private Button BuildModernIndex() {
         referenceButton.Enabled = false;
         referenceButton.AutoSize = false;
         referenceButton.MinimumSize = Size.Empty;
-        referenceButton.Size = new Size(76, 26);
+        referenceButton.Size = new Size(76, 28);
         referenceButton.Font = new Font(Font.FontFamily, 9f);
         referenceButton.Padding = new Padding(4, 1, 4, 1);
         referenceButton.Margin = Padding.Empty;
