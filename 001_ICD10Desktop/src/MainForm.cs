@@ -40,11 +40,11 @@ internal class MainForm : Form
         Action<string> open = code => MessageBox.Show(this, Describe(code, true), "代碼 " + code);
         var diagnosis = new IndexView("ICD10_idx", open);
         var external = new IndexView("ICD10_eidx", open);
-        Add("代碼與中英文", new SearchView(Specs[0], open));
-        Add("診斷 Index", diagnosis);
-        Add("外因 Index", external);
-        Add("腫瘤表", new SearchView(Specs[3], open));
-        Add("藥物與化學物質", new SearchView(Specs[4], open));
+        Add(Specs[0].Title, new SearchView(Specs[0], open));
+        Add(Specs[1].Title, diagnosis);
+        Add(Specs[2].Title, external);
+        Add(Specs[3].Title, new SearchView(Specs[3], open));
+        Add(Specs[4].Title, new SearchView(Specs[4], open));
         Add("常用代碼", new FavoritesWorkspace());
         pcsPage = Add("PCS 查詢", pcs);
         var drgPage = new TabPage("DRG 檢覈");
