@@ -3,6 +3,8 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Drawing;
+using System.Windows.Forms;
 using Xunit;
 
 public class RulesTests
@@ -51,6 +53,21 @@ public class RulesTests
         File.WriteAllText(source, "Version:0.9\r\nStartHTML:0\r\n<html><body><!--StartFragment--><p>糖尿病 <b>E11.9</b></p><!--EndFragment--></body></html>", Encoding.UTF8);
         WordBridge.Worker(source, target, false);
         Assert.Equal("<p>糖尿病 <b>E11.9</b></p>", File.ReadAllText(target, Encoding.UTF8));
+    }
+
+    [Fact]
+    public void HtmlHostShowsTheRuntimeHintWhenTheBrowserCannotStart()
+    {
+        Desktop.FreshData();
+        using (var window = new Form { Size = new Size(700, 450) })
+        {
+            var host = new HtmlHost();
+            window.Controls.Add(host);
+            host.GetType().GetMethod("OnLoad", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(host, new object[] { EventArgs.Empty });
+            Assert.True(host.Ready.IsFaulted);
+            var hint = host.GetChildAtPoint(new Point(host.Width / 2, host.Height / 2)) as TextBox;
+            Assert.Contains("無法載入 HTML 編輯器", hint?.Text);
+        }
     }
 }
 

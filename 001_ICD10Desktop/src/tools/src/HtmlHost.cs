@@ -52,6 +52,7 @@ internal class HtmlHost : UserControl {
         // Failing to initialize edge must be reported, not hang silently.
         ready.TrySetException(ex);
         Controls.Add(new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, Text = "無法載入 HTML 編輯器。請安裝 Microsoft Edge WebView2 Evergreen Runtime（x86／Windows）後重新啟動。\r\n下載：https://developer.microsoft.com/microsoft-edge/webview2/\r\n\r\n" + ex.Message });
+        View.SendToBack();
       }
     };
   }
