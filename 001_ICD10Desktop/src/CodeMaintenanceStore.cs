@@ -11,32 +11,32 @@ internal static class CodeMaintenanceStore {
         string code = Convert.ToString(values["code"]).Trim().ToUpperInvariant();
         if (!Regex.IsMatch(code, @"^[A-Z][0-9][A-Z0-9](?:\.[A-Z0-9]{1,4})?$")) throw new Exception("代碼格式不正確，例如 E11.9。");
         values["code"] = code;
-        string db = Program.Db;
-        using (new FileStream(db + ".editlock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
-        using (SqliteDb q = new SqliteDb(db)) {
-            string dir = Path.Combine(Path.GetDirectoryName(db), "代碼備份"); Directory.CreateDirectory(dir);
+        string path = Program.Db;
+        using (new FileStream(path + ".editlock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        using (SqliteDb db = new SqliteDb(path)) {
+            string dir = Path.Combine(Path.GetDirectoryName(path), "代碼備份"); Directory.CreateDirectory(dir);
             string backup = Path.Combine(dir, "ICD10_CM_" + System.DateTime.Now.ToString("yyyyMMdd") + ".db");
-            if (!File.Exists(backup)) q.Query("VACUUM INTO ?", backup);
-            q.Query("BEGIN IMMEDIATE");
+            if (!File.Exists(backup)) db.Query("VACUUM INTO ?", backup);
+            db.Query("BEGIN IMMEDIATE");
             try {
-                DataTable cur = IcdSql.Typed(q, db, "ICD10_desc", q.Query("SELECT * FROM ICD10_desc WHERE code=?", old));
+                DataTable cur = IcdSql.Typed(db, path, "ICD10_desc", db.Query("SELECT * FROM ICD10_desc WHERE code=?", old));
                 if (cur.Rows.Count != 1 || !Equal(original, cur.Rows[0])) throw new Exception("此代碼已被修改，請重新載入後編輯。");
-                if (code != old && q.Query("SELECT code FROM ICD10_desc WHERE code=?", code).Rows.Count > 0) throw new Exception("新代碼已存在。");
+                if (code != old && db.Query("SELECT code FROM ICD10_desc WHERE code=?", code).Rows.Count > 0) throw new Exception("新代碼已存在。");
                 var p = new List<object>(); var sets = new List<string>();
                 foreach (DataColumn c in original.Table.Columns) { if (!values.ContainsKey(c.ColumnName)) throw new Exception("缺少欄位：" + c.ColumnName); sets.Add(IcdSql.Quote(c.ColumnName) + "=?"); p.Add(IcdSql.Value(values[c.ColumnName])); }
-                q.Query("INSERT INTO icd_history SELECT *,? FROM ICD10_desc WHERE code=?", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), old);
-                p.Add(old); q.Query("UPDATE ICD10_desc SET " + string.Join(",", sets.ToArray()) + " WHERE code=?", p.ToArray());
+                db.Query("INSERT INTO icd_history SELECT *,? FROM ICD10_desc WHERE code=?", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), old);
+                p.Add(old); db.Query("UPDATE ICD10_desc SET " + string.Join(",", sets.ToArray()) + " WHERE code=?", p.ToArray());
                 if (code != old) {
                     var tables = new Dictionary<string, string[]> {{"ICD10_idx", new[] { "ICDCode" }}, {"ICD10_eidx", new[] { "ICDCode" }}, {"ICD10_CM_Desc", new[] { "code" }}, {"ICD10_CM_Desc_2", new[] { "code" }}, {"ICD10_neo", new[] { "Malignant_Primary", "Malignant_Secondary", "Malignant_Ca in situ", "Benign", "Uncertain_Behavior", "Unspecified" }}, {"ICD10_drug", new[] { "unintentional", "self-harm", "Assault", "Undetermined", "effect", "Underdosing" }}};
-                    foreach (var table in tables) foreach (string col in table.Value) q.Query("UPDATE " + IcdSql.Quote(table.Key) + " SET " + IcdSql.Quote(col) + "=? WHERE " + IcdSql.Quote(col) + "=?", code, old);
+                    foreach (var table in tables) foreach (string col in table.Value) db.Query("UPDATE " + IcdSql.Quote(table.Key) + " SET " + IcdSql.Quote(col) + "=? WHERE " + IcdSql.Quote(col) + "=?", code, old);
                 }
-                q.Query("COMMIT");
+                db.Query("COMMIT");
                 return Read(code);
-            } catch { q.Query("ROLLBACK"); throw; }
+            } catch { db.Query("ROLLBACK"); throw; }
         }
     }
     public static string Verify(string folder, string source) {
-        Directory.CreateDirectory(folder); string original = Program.Db; string db = Path.Combine(folder, "ICD10_CM.db"); File.Copy(source, db, true); Program.Db = db;
+        Directory.CreateDirectory(folder); string original = Program.Db; string path = Path.Combine(folder, "ICD10_CM.db"); File.Copy(source, path, true); Program.Db = path;
         try {
             DataRow loaded = Read("E11.9");
             var values = loaded.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => loaded[c]);

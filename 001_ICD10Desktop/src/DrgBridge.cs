@@ -80,10 +80,7 @@ internal static class DrgBridge
 
     private sealed class CaseExchange
     {
-        public string request;
-        public CaseExchange()
-        {
-        }
+        public string content;
 
         public Dictionary<string, object> Run()
         {
@@ -93,7 +90,7 @@ internal static class DrgBridge
             string temp = request + ".tmp";
             try
             {
-                File.WriteAllText(temp, this.request, new UTF8Encoding(false));
+                File.WriteAllText(temp, content, new UTF8Encoding(false));
                 File.Move(temp, request);
                 var timer = System.Diagnostics.Stopwatch.StartNew();
                 while (timer.Elapsed.TotalSeconds < 30)
@@ -134,7 +131,7 @@ internal static class DrgBridge
         {
             EnsureReceiver();
             var work = new CaseExchange();
-            work.request = json.Serialize(new Dictionary<string, object>
+            work.content = json.Serialize(new Dictionary<string, object>
             {
                 { "kind", "CASE" },
                 { "payload", payload }

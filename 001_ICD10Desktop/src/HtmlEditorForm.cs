@@ -23,7 +23,7 @@ class HtmlEditorForm : Form
     {
         base.OnLoad(e);
 
-        var bottomBar = new FlowLayoutPanel
+        var buttonBar = new FlowLayoutPanel
         {
             Dock = DockStyle.Top,
             Height = 42,
@@ -39,10 +39,10 @@ class HtmlEditorForm : Form
             catch (Exception ex) { MessageBox.Show(this, ex.Message, "尚未儲存"); }
         };
         cancelButton.Click += (_, __) => Close();
-        bottomBar.Controls.Add(saveButton);
-        bottomBar.Controls.Add(cancelButton);
-        Controls.Add(bottomBar);
-        bottomBar.BringToFront();
+        buttonBar.Controls.Add(saveButton);
+        buttonBar.Controls.Add(cancelButton);
+        Controls.Add(buttonBar);
+        buttonBar.BringToFront();
 
     }
     public HtmlEditorForm(DataRow record,string initialHtml,string title,Action onSaved=null)
@@ -82,9 +82,9 @@ class HtmlEditorForm : Form
                 case "dirty": Dirty=true;break;
                 case "cancel": Close();break;
                 case "paste":
-                    try{string html,cid=WordBridge.ClipboardHtml(out html);
+                    try{string html,warning=WordBridge.ClipboardHtml(out html);
                         await Host.Insert(html);Dirty=true;
-                        if(cid!="")MessageBox.Show(this,cid,"圖片未完整匯入");
+                        if(warning!="")MessageBox.Show(this,warning,"圖片未完整匯入");
                     }catch(Exception ex){MessageBox.Show(this,ex.Message,"貼上失敗",MessageBoxButtons.OK,MessageBoxIcon.Warning);}break;
                 case "image":
                     using(var dlg=new OpenFileDialog{Filter="圖片|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.tif;*.tiff"})

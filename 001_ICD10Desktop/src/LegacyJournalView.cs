@@ -15,7 +15,7 @@ class LegacyJournalView : UserControl
     int activeQuarter;
     bool activeTitle;
     Button addArticle, editArticle;
-    TextBox first;
+    TextBox keywords;
     RichTextBox reading;
     ComboBox year, quarter, scope;
     DataGridView grid;
@@ -27,11 +27,11 @@ class LegacyJournalView : UserControl
         this.Dock = DockStyle.Fill;
         this.Padding = new Padding(12);
         var query = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 108, WrapContents = true };
-        first = new TextBox { Width = 430 };
+        keywords = new TextBox { Width = 430 };
         scope = Choice(120, "全文", "僅標題");
         var go = new Button { Text = "查詢", Width = 80, Height = 30 };
         var clear = new Button { Text = "清除查詢", Width = 100, Height = 30 };
-        query.Controls.AddRange(new Control[] { LabelFor("關鍵字"), first, scope, go, clear });
+        query.Controls.AddRange(new Control[] { LabelFor("關鍵字"), keywords, scope, go, clear });
         query.SetFlowBreak(clear, true);
         year = Choice(100, "全部年份"); quarter = Choice(100, "全部季別", "第 1 季", "第 2 季", "第 3 季", "第 4 季");
         query.Controls.AddRange(new Control[] { LabelFor("年份"), year, LabelFor("季別"), quarter });
@@ -62,7 +62,7 @@ class LegacyJournalView : UserControl
         this.Controls.Add(split); this.Controls.Add(pager); this.Controls.Add(status); this.Controls.Add(query);
         go.Click += delegate { Search(); };
         clear.Click += delegate { Clear(); };
-        first.KeyDown += OnEnter;
+        keywords.KeyDown += OnEnter;
         grid.SelectionChanged += delegate { ReadSelected(); };
         previous.Click += delegate { if (page > 0) { page--; ShowPage(); } };
         next.Click += delegate { if ((page + 1) * PageSize < resultCount) { page++; ShowPage(); } };
@@ -93,7 +93,7 @@ class LegacyJournalView : UserControl
     void Search()
     {
         if (!ready) return;
-        activeText = first.Text;
+        activeText = keywords.Text;
         activeYear = year.SelectedIndex > 0 ? Convert.ToString(year.SelectedItem) : null;
         activeQuarter = quarter.SelectedIndex;
         activeTitle = scope.SelectedIndex == 1;
@@ -101,11 +101,11 @@ class LegacyJournalView : UserControl
     }
     void Clear()
     {
-        first.Clear(); year.SelectedIndex = 0; quarter.SelectedIndex = 0; scope.SelectedIndex = 0;
+        keywords.Clear(); year.SelectedIndex = 0; quarter.SelectedIndex = 0; scope.SelectedIndex = 0;
         activeText = ""; activeYear = null; activeQuarter = 0; activeTitle = false;
         resultCount = 0; page = 0; grid.DataSource = null; reading.Clear(); editArticle.Enabled = false;
         previous.Enabled = false; next.Enabled = false; pageInfo.Text = "0 / 0";
-        status.Text = "已清除。輸入關鍵字，或按查詢瀏覽全部期刊。"; first.Focus();
+        status.Text = "已清除。輸入關鍵字，或按查詢瀏覽全部期刊。"; keywords.Focus();
     }
     void ShowPage()
     {
@@ -164,10 +164,10 @@ class LegacyJournalView : UserControl
     {
         if (!ready) throw new Exception("SQLite not ready");
         Search(); if (totalCount < 1 || grid.Rows.Count > PageSize) throw new Exception("Paging failed");
-        first.Text = "diab insulin"; Search();
+        keywords.Text = "diab insulin"; Search();
         if (resultCount == 0 || reading.Text.Length == 0) throw new Exception("Partial AND failed");
         Clear(); if (grid.Rows.Count != 0 || reading.Text != "") throw new Exception("Clear failed");
-        first.Text = "diab insulin"; Search();
+        keywords.Text = "diab insulin"; Search();
         return "PASS: SQLite SQL paging, partial keywords AND, article detail, clear and integrated UI.";
     }
 }

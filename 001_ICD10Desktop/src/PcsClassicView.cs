@@ -15,12 +15,12 @@ internal class PcsClassicView:UserControl{
   var common=new Button{Text="常見處置",AutoSize=true};top.Controls.Add(common);common.Click+=(s,a)=>{using(var dialog=new PcsCommonDialog(SelectCode))dialog.ShowDialog(this);};
   var favorite=PcsFavoriteUi.AddButton(()=>selectedCode);top.Controls.Add(favorite);
   var split=new SplitContainer{Dock=DockStyle.Fill,Size=new Size(1180,660),SplitterDistance=320,SplitterWidth=7,Panel1MinSize=250,Panel2MinSize=530};
-  var sleft=new TableLayoutPanel{Dock=DockStyle.Top,Height=38,ColumnCount=3};
-  sleft.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));sleft.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,62));sleft.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,62));
+  var searchBar=new TableLayoutPanel{Dock=DockStyle.Top,Height=38,ColumnCount=3};
+  searchBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));searchBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,62));searchBar.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,62));
   query=new TextBox{Dock=DockStyle.Fill};var search=new Button{Text="搜尋",Dock=DockStyle.Fill};var clear=new Button{Text="清除",Dock=DockStyle.Fill};
-  sleft.Controls.Add(query,0,0);sleft.Controls.Add(search,1,0);sleft.Controls.Add(clear,2,0);
+  searchBar.Controls.Add(query,0,0);searchBar.Controls.Add(search,1,0);searchBar.Controls.Add(clear,2,0);
   tree=new TreeView{Dock=DockStyle.Fill,HideSelection=false,ShowLines=true,ShowPlusMinus=true,ShowRootLines=true};
-  split.Panel1.Controls.Add(tree);split.Panel1.Controls.Add(sleft);
+  split.Panel1.Controls.Add(tree);split.Panel1.Controls.Add(searchBar);
   var pageBar=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=35};previous=new Button{Text="上一頁",Width=72,Visible=false};next=new Button{Text="下一頁",Width=72,Visible=false};pageBar.Controls.Add(previous);pageBar.Controls.Add(next);split.Panel1.Controls.Add(pageBar);
   var result=new TableLayoutPanel{Dock=DockStyle.Top,Height=238,ColumnCount=2,RowCount=7};
   result.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,110));result.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
@@ -111,7 +111,7 @@ internal class PcsClassicView:UserControl{
    if(rows.Rows.Count==0){status.Text="此索引代碼未在目前 PCS 代碼表中找到："+prefix;return;}DataRow row=rows.Rows[0];
    section.Text=AppData.S(row["section"]);system.Text=prefix.Length>=2?AppData.S(row["bodysystem"]):"";operation.Text=prefix.Length>=3?AppData.S(row["operation"]):"";definition.Clear();
    if(prefix.Length<3){description.Text="請在左側繼續選擇 Body System 與 Operation。";return;}
-   var fields=AppData.S(row["operation"]);var space=fields.IndexOf(' ');if(space>=0){var def=PcsStore.Query("SELECT operationtxt FROM Operation2 WHERE operation=?",fields.Substring(space+1));definition.Text=string.Join(Environment.NewLine,def.Rows.Cast<DataRow>().Select(r=>AppData.S(r[0])));}
+   var operationName=AppData.S(row["operation"]);var space=operationName.IndexOf(' ');if(space>=0){var def=PcsStore.Query("SELECT operationtxt FROM Operation2 WHERE operation=?",operationName.Substring(space+1));definition.Text=string.Join(Environment.NewLine,def.Rows.Cast<DataRow>().Select(r=>AppData.S(r[0])));}
    foreach(DataRow part in PcsStore.Query("SELECT DISTINCT bodypart FROM codespcs WHERE code LIKE ? ORDER BY bodypart",prefix+"%").Rows)bodyParts.Items.Add(AppData.S(part[0]));if(bodyParts.Items.Count>0)bodyParts.SelectedIndex=0;
   }catch(Exception ex){status.Text=ex.Message;}finally{changing=false;}LoadCombinations();}
  void LoadCombinations(){if(changing||bodyParts.SelectedItem==null||scope.Length<3)return;try{

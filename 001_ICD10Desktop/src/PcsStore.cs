@@ -116,10 +116,10 @@ static class PcsStore
         sb.AppendLine(AppData.S(row["longdes"]));
         foreach (var k in new[] { "chtdes1", "chtdes2", "chtdes3" }) if (!string.IsNullOrWhiteSpace(AppData.S(row[k]))) sb.AppendLine(AppData.S(row[k]));
         for (int i = 0; i < 7; i++) sb.AppendLine("\r\n第 " + (i + 1) + " 碼 · " + Labels[i] + "：" + row[Fields[i]]);
-        string code = AppData.S(row["operation"]); int sep = code.IndexOf(' ');
+        string operation = AppData.S(row["operation"]); int sep = operation.IndexOf(' ');
         if (sep >= 0)
         {
-            var d = Query("SELECT operationtxt FROM Operation2 WHERE operation=?", code.Substring(sep + 1));
+            var d = Query("SELECT operationtxt FROM Operation2 WHERE operation=?", operation.Substring(sep + 1));
             foreach (DataRow r in d.Rows) sb.AppendLine("\r\n根本手術定義：" + r[0]);
         }
         return sb.ToString();

@@ -24,7 +24,7 @@ internal static class SelectedBackup
 
     private static void Require(BackupParts parts)
     {
-        if (parts == BackupParts.None || (parts & ~(BackupParts.Favorites | BackupParts.Notes | BackupParts.Journal)) != 0) throw new Exception("請至少勾選一項資料：常用代碼、筆記或期刊。");
+        if (parts == BackupParts.None || (parts & ~BackupParts.All) != 0) throw new Exception("請至少勾選一項資料：常用代碼、筆記或期刊。");
     }
 
     private static string[] Names(BackupParts parts)
@@ -52,7 +52,7 @@ internal static class SelectedBackup
         BackupService.DeleteWork(path);
     }
 
-    private static void MarkerWrite(string file, BackupParts parts)
+    private static void WriteMarker(string file, BackupParts parts)
     {
         using (var db = new SqliteDb(file))
         {
@@ -131,7 +131,7 @@ internal static class SelectedBackup
             }
             if ((parts & (BackupParts.Favorites | BackupParts.Notes)) != 0)
                 FilterPersonal(Path.Combine(destination, "personal.db"), parts);
-            foreach (var n in Names(parts)) MarkerWrite(Path.Combine(destination, n), n == "journal_article.db" ? BackupParts.Journal : parts & (BackupParts.Favorites | BackupParts.Notes));
+            foreach (var n in Names(parts)) WriteMarker(Path.Combine(destination, n), n == "journal_article.db" ? BackupParts.Journal : parts & (BackupParts.Favorites | BackupParts.Notes));
             BackupService.Validate(
                 (parts & BackupParts.Journal) != 0 ? Path.Combine(destination, "journal_article.db") : AppData.Journal,
                 (parts & (BackupParts.Favorites | BackupParts.Notes)) != 0 ? Path.Combine(destination, "personal.db") : AppData.Personal);
@@ -352,7 +352,7 @@ internal static class SelectedBackup
                 foreach (var name in expected)
                 {
                     var entries = zip.Entries.Where(e => e.FullName == name).ToArray();
-                    if (entries.Length != 1 || entries[0].Length > (long)4294967296) throw new Exception("備份檔案缺失、重複或過大。");
+                    if (entries.Length != 1 || entries[0].Length > 4294967296L) throw new Exception("備份檔案缺失、重複或過大。");
                     var output = Path.Combine(work, name); entries[0].ExtractToFile(output);
                     var input = Inspect(output);
                     var expectedPart = name == "journal_article.db" ? BackupParts.Journal : parts & (BackupParts.Favorites | BackupParts.Notes);
