@@ -47,7 +47,7 @@ internal static class ProductEdition {
 
 internal static class ReadImportTests {
   public static void Run(string root,string report) {
-    var output=new System.Text.StringBuilder();
+    var output=new StringBuilder();
     try {
       AppData.Root=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
       Program.Db=Path.Combine(AppData.Root,"ICD10_CM.db");
@@ -81,7 +81,7 @@ internal static class ReadImportTests {
     File.WriteAllText(report,output.ToString(),Encoding.UTF8);
   }
   static string JournalContent(){
-    var text=new System.Text.StringBuilder();
+    var text=new StringBuilder();
     using(var db=new SqliteDb(AppData.Journal))foreach(var table in new[]{"journal_article","journal_format","journal_html","journal_history","journal_format_history","journal_html_history","journal_deletions"}){
       foreach(DataRow row in db.Query("SELECT * FROM "+table).Rows)text.AppendLine(AppData.Json.Serialize(row.ItemArray.Select(AppData.S).ToArray()));
     }

@@ -1,2 +1,2 @@
-using System;using System.Collections.Generic;using System.Data;using System.Diagnostics;using System.Drawing;using System.IO;using System.IO.Compression;using System.Linq;using System.Net;using System.Text;using System.Text.RegularExpressions;using System.Threading;using System.Threading.Tasks;using System.Web;using System.Web.Script.Serialization;using System.Windows.Forms;using Microsoft.Web.WebView2.Core;using Microsoft.Web.WebView2.WinForms;using RtfPipe;
+using System.Collections.Generic;using System.Data;
 internal class ArticleContent{public DataRow Row;public bool NeedsRtf;public Dictionary<string,string>Html=new Dictionary<string,string>();public Dictionary<string,string>Rtf=new Dictionary<string,string>();public string Warning="";}

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 internal class DrgCartItem
 {
     public string Kind;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.OleDb;
 using System.Diagnostics;
@@ -40,7 +41,7 @@ internal static class JournalSqlTests {
         var page2 = JournalSql.Search(path, "", null, 0, false, 1, 100, out x, out y);
         if (page1.Rows.Count != 100 || page2.Rows.Count != 100 || Convert.ToString(page1.Rows[0]["id"]) == Convert.ToString(page2.Rows[0]["id"])) throw new Exception("SQL paging failed");
 
-        var data = new System.Collections.Generic.Dictionary<string, string> {
+        var data = new Dictionary<string, string> {
             { "title", "測試標題 <SQL> 'quoted'" }, { "year", "2026" }, { "quarter", "4" }, { "page", "1-2" }, { "issue_id", "" }, { "toc_section", "測試" },
             { "question", "中文問題\r\n第二行" }, { "answer", "回答 % _ &" }, { "article", "uniquetrigramXYZ" }
         };
@@ -82,7 +83,7 @@ internal static class JournalSqlTests {
 }
 
 internal static class IcdSql {
-    static readonly System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, Type>> schemas = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, Type>>();
+    static readonly Dictionary<string, Dictionary<string, Type>> schemas = new Dictionary<string, Dictionary<string, Type>>();
     static readonly object sync = new object();
     public static object Value(object value) { return value == null || value == DBNull.Value ? DBNull.Value : value is bool ? ((bool)value ? 1 : 0) : value; }
     public static string Quote(string name) { return "[" + name.Replace("]", "]]") + "]"; }
@@ -93,9 +94,9 @@ internal static class IcdSql {
     }
     public static DataTable Typed(SqliteDb db, string path, string table, DataTable raw) {
         var key = path + "|" + table;
-        System.Collections.Generic.Dictionary<string, Type> schema;
+        Dictionary<string, Type> schema;
         lock (sync) if (!schemas.TryGetValue(key, out schema)) {
-            schema = new System.Collections.Generic.Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
+            schema = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase);
             foreach (DataRow row in db.Query("SELECT column_name,type_name FROM icd_schema WHERE table_name=?", table).Rows) schema[Convert.ToString(row[0])] = Type.GetType(Convert.ToString(row[1]), true);
             schemas[key] = schema;
         }

@@ -70,7 +70,7 @@ class SearchSpec
 
         if (Table == "ICD10_neo" || Table == "ICD10_drug")
         {
-            foreach (string word in System.Text.RegularExpressions.Regex.Split(q.Trim(), "\\s+").Where(w=>w.Length>0))
+            foreach (string word in Regex.Split(q.Trim(), "\\s+").Where(w=>w.Length>0))
             {
                 var fieldClauses = new List<string>();
                 foreach (string field in Search)

@@ -249,9 +249,9 @@ internal static class JournalSql
                 total = int.Parse(Convert.ToString(db.Query("SELECT count(*) FROM journal_article").Rows[0][0]));
                 count = int.Parse(Convert.ToString(db.Query("SELECT count(*)" + from + where, values.ToArray()).Rows[0][0]));
                 values.Add(size); values.Add(page * size);
-                DataTable one = db.Query("SELECT a.id,a.year,a.quarter,a.page,a.title" + from + where + " ORDER BY a.year DESC,a.quarter DESC,a.id LIMIT ? OFFSET ?", values.ToArray());
+                DataTable rows = db.Query("SELECT a.id,a.year,a.quarter,a.page,a.title" + from + where + " ORDER BY a.year DESC,a.quarter DESC,a.id LIMIT ? OFFSET ?", values.ToArray());
                 db.Query("COMMIT");
-                return one;
+                return rows;
             } catch { db.Query("ROLLBACK"); throw; }
         }
     }
@@ -277,7 +277,7 @@ internal static class JournalSql
         db.Query("BEGIN IMMEDIATE");
         try {
             string id = null;
-            DateTime saveTime = DateTime.Now; string now = saveTime.ToString("yyyy-MM-dd HH:mm:ss");
+            string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             if (original != null) {
                 id = Convert.ToString(original["id"]);
                 DataTable rv = db.Query("SELECT revision FROM journal_article WHERE id=?", id);

@@ -227,7 +227,7 @@ internal static class UiTheme
         {
             int badgeWidth = TextRenderer.MeasureText("CC", tree.Font).Width + 8;
             var badge = new Rectangle(e.Bounds.X + textWidth + 5, e.Bounds.Y + 1, badgeWidth, e.Bounds.Height - 2);
-            using (var brush = new SolidBrush(Color.FromArgb(255, 220, 75)))
+            using (var brush = new SolidBrush(CcMarker.BadgeColor))
                 e.Graphics.FillRectangle(brush, badge);
             TextRenderer.DrawText(e.Graphics, "CC", tree.Font, badge, Color.Black,
                 flags | TextFormatFlags.HorizontalCenter);
@@ -250,13 +250,5 @@ internal class WorkspaceTabs : TabControl
     public override Rectangle DisplayRectangle
     {
         get { return new Rectangle(0, 0, this.ClientSize.Width, this.ClientSize.Height); }
-    }
-
-    private struct RECT
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
     }
 }
