@@ -191,7 +191,7 @@ internal static class JournalSql
                 db.Query("BEGIN IMMEDIATE");
                 try {
                     foreach (DataRow row in table.Rows) {
-                        db.Query("INSERT INTO journal_article(" + ColumnList + ") VALUES(" + string.Join(",", Array.ConvertAll(Columns, delegate(string x) { return "?"; })) + ")", Array.ConvertAll(Columns, c => (object)row[c]));
+                        db.Query("INSERT INTO journal_article(" + ColumnList + ") VALUES(" + string.Join(",", Array.ConvertAll(Columns, delegate(string x) { return "?"; })) + ")", Array.ConvertAll(Columns, c => row[c]));
                         Index(db, row);
                     }
                     db.Query("COMMIT");
