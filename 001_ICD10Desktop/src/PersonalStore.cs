@@ -77,19 +77,19 @@ internal static class PersonalStore {
   public static string NormalizeCode(string raw){string t=raw.Trim().Replace(".","").ToUpperInvariant();return t.Length<=3?t:t.Insert(3,".");}
   public static DataRow MatchCode(string raw){var t=NormalizeCode(raw);var r=Program.Query("SELECT * FROM ICD10_desc WHERE code=?",t);if(r.Rows.Count!=1)throw new Exception("不存在的 ICD 代碼："+t);return r.Rows[0];}
   public static long SaveFavorite(DataRow original,string department,string raw,string memo){
-    var code=MatchCode(raw);
-    if(code["Flag"]==DBNull.Value||!Convert.ToBoolean(code["Flag"]))throw new Exception("請先選擇完整子碼。");
+    var row=MatchCode(raw);
+    if(row["Flag"]==DBNull.Value||!Convert.ToBoolean(row["Flag"]))throw new Exception("請先選擇完整子碼。");
     if(string.IsNullOrWhiteSpace(department))throw new Exception("請輸入科別。");
     long id=0;
     lock(AppData.Gate){
       AppData.Daily(AppData.Personal);
       using(var db=new SqliteDb(AppData.Personal))AppData.Tx(db,()=>{
         if(original!=null)Archive(db,"favorites",original,"update");
-        var exists=db.Query("SELECT id FROM favorites WHERE department=? AND code=?",department.Trim(),code["code"]);
+        var exists=db.Query("SELECT id FROM favorites WHERE department=? AND code=?",department.Trim(),row["code"]);
         if(exists.Rows.Count>0&&(original==null||AppData.S(exists.Rows[0][0])!=AppData.S(original["id"])))throw new Exception("同科別已有此代碼。");
         db.Query("INSERT OR IGNORE INTO departments VALUES(?)",department.Trim());
-        if(original==null){db.Query("INSERT INTO favorites(department,code,memo) VALUES(?,?,?)",department.Trim(),code["code"],memo);id=Convert.ToInt64(db.Query("SELECT last_insert_rowid()").Rows[0][0]);}
-        else{id=Convert.ToInt64(original["id"]);db.Query("UPDATE favorites SET department=?,code=?,memo=?,revision=revision+1 WHERE id=?",department.Trim(),code["code"],memo,id);}
+        if(original==null){db.Query("INSERT INTO favorites(department,code,memo) VALUES(?,?,?)",department.Trim(),row["code"],memo);id=Convert.ToInt64(db.Query("SELECT last_insert_rowid()").Rows[0][0]);}
+        else{id=Convert.ToInt64(original["id"]);db.Query("UPDATE favorites SET department=?,code=?,memo=?,revision=revision+1 WHERE id=?",department.Trim(),row["code"],memo,id);}
       });
     }
     return id;

@@ -26,8 +26,8 @@ class SearchView:UserControl{
   if(spec.Table=="ICD10_neo"||spec.Table=="ICD10_drug"){
    top.Height=118;top.SetFlowBreak(hint,true);top.Controls.Add(new Label{Text="Index 主詞：",AutoSize=true,Margin=new Padding(0,10,0,0)});
    indexPicker=new ComboBox{Width=470,DropDownStyle=ComboBoxStyle.DropDown,AutoCompleteMode=AutoCompleteMode.SuggestAppend,AutoCompleteSource=AutoCompleteSource.ListItems};
-   string tbl=spec.Table=="ICD10_neo"?"ICD10_neo_index":"ICD10_drug_index",field=spec.Table=="ICD10_neo"?"Name":"Substance";
-   foreach(DataRow r in Program.Query("SELECT ["+field+"] FROM ["+tbl+"] ORDER BY ["+field+"]").Rows)indexTerms.Add(Convert.ToString(r[0]));
+   string indexTable=spec.Table=="ICD10_neo"?"ICD10_neo_index":"ICD10_drug_index",field=spec.Table=="ICD10_neo"?"Name":"Substance";
+   foreach(DataRow r in Program.Query("SELECT ["+field+"] FROM ["+indexTable+"] ORDER BY ["+field+"]").Rows)indexTerms.Add(Convert.ToString(r[0]));
    UpdateIndexChoices(null);top.Controls.Add(indexPicker);indexPicker.SelectedIndexChanged+=delegate{if(!syncingIndex&&!bindingTable&&indexPicker.SelectedItem!=null)SelectTableIndex(Convert.ToString(indexPicker.SelectedItem));};indexPicker.KeyDown+=delegate(Object sender,KeyEventArgs e){if(e.KeyCode==Keys.Return){e.SuppressKeyPress=true;FindTableIndex();}};}
   Controls.Add(split);Controls.Add(actions);Controls.Add(status);Controls.Add(top);
   search.Click+=async delegate{await Find();};query.KeyDown+=async delegate(Object sender,KeyEventArgs e){if(e.KeyCode==Keys.Return){e.SuppressKeyPress=true;await Find();}};
@@ -50,8 +50,8 @@ class SearchView:UserControl{
  void FindTableIndex(){if(indexPicker!=null)SelectTableIndex(indexPicker.Text);}
  void SelectTableIndex(string selected){
    if(indexPicker==null||busy||bindingTable)return;string v=selected.Trim();if(v.Length==0)return;
-   string tName=spec.Table=="ICD10_neo"?"NAME":"Substance";
-   try{string sql="SELECT TOP 501 * FROM ["+spec.Table+"] WHERE ["+tName+"]=? OR [parentname]=? ORDER BY [Pkey]";
+   string nameField=spec.Table=="ICD10_neo"?"NAME":"Substance";
+   try{string sql="SELECT TOP 501 * FROM ["+spec.Table+"] WHERE ["+nameField+"]=? OR [parentname]=? ORDER BY [Pkey]";
    Bind(Program.Query(sql,v,v),false);}catch(Exception ex){MessageBox.Show(ex.Message,"Index 查詢失敗");}}
  public void VerifyView(string q){if(indexPicker!=null){indexPicker.SelectedIndex=0;FindTableIndex();if(grid.Rows.Count==0)throw new Exception("Table Index lookup failed: "+spec.Title);}query.Text=q;Bind(spec.Find(q,false),true);if(grid.Rows.Count==0||detail.Text.Length==0)throw new Exception("Empty view: "+spec.Title);if(IsCodeTable){VerifyCodeCells();VerifyIndexSync();}}
 
