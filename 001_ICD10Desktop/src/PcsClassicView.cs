@@ -122,7 +122,7 @@ internal class PcsClassicView:UserControl{
  void ShowCombination(){if(changing||combinations.CurrentRow==null||!(combinations.CurrentRow.DataBoundItem is DataRowView))return;var row=((DataRowView)combinations.CurrentRow.DataBoundItem).Row;
   selectedCode=AppData.S(row["code"]);description.Text=AppData.S(row["longdes"]);RenderCode(selectedCode,true);copy.Enabled=selectedCode.Length==7;}
  void RenderCode(string value,bool full){code.Text=value;complete.Text=full?"完整代碼":"不完整代碼";copy.Enabled=false;}
- public void SelectCode(string prefix){prefixes.Items.Clear();prefixes.Items.Add(prefix);changing=true;prefixes.SelectedIndex=0;changing=false;context.Text="PCS 代碼 "+prefix;LoadPrefix(prefix);}
+ public void SelectCode(string prefix){ClearResult();prefixes.Items.Add(prefix);changing=true;prefixes.SelectedIndex=0;changing=false;context.Text="PCS 代碼 "+prefix;LoadPrefix(prefix);}
  public void SelectTerm(string term){query.Clear();modes[2].Checked=true;Search();foreach(TreeNode node in tree.Nodes)foreach(TreeNode child in node.Nodes){var item=child.Tag as PcsIndexItem;
    if(item!=null&&string.Equals(item.Path,term,StringComparison.OrdinalIgnoreCase)){node.Expand();tree.SelectedNode=child;child.EnsureVisible();return;}}throw new Exception("找不到 PCS 主詞："+term);}
  public string SelectedCode{get{return selectedCode;}}

@@ -45,6 +45,9 @@ public class FavoritesAndPcsTests
             Desktop.Field<TextBox>(classic, "query").Text = "nasophar synthetic";
             modes[3].Checked = true;
             Assert.Equal("00160J0 · Bypass Cerebral Ventricle to Nasopharynx with Synthetic Substitute, Open Approach", tree.Nodes.Cast<TreeNode>().Single().Text);
+            classic.SelectTerm("Abdominohysterectomy");
+            tree.SelectedNode = tree.SelectedNode.Nodes[0];
+            Assert.Equal("Resection, Uterus", Desktop.Field<ComboBox>(classic, "references").Text);
             using (var common = new PcsCommonDialog(classic.SelectCode))
             {
                 common.Show(form);
@@ -54,6 +57,7 @@ public class FavoritesAndPcsTests
                 Desktop.Field<Button>(common, "choose").PerformClick();
             }
             Assert.Equal("00160J6", classic.SelectedCode);
+            Assert.Empty(Desktop.Field<ComboBox>(classic, "references").Items);
 
             tabs.SelectedIndex = 1;
             var seven = (PcsView)tabs.TabPages[1].Controls[0];
