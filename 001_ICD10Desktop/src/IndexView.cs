@@ -106,8 +106,8 @@ internal class IndexView : UserControl {
             tree.Nodes.Clear(); nodes.Clear(); letters.Clear();
             codePanel.SetCode(null); indexContext = ""; detail.Clear(); status.Text = "已清除，請輸入查詢條件。";
             query.Focus(); };
-        if (!modernIndex) search.Click += (s, e) => { query.Clear();
-            if (data != null) Install(data);
+        if (!modernIndex) search.Click += async (s, e) => { query.Clear();
+            if (data != null) Install(data); else await LoadData();
             codePanel.SetCode(null);
             detail.Clear();
             status.Text = "瀏覽 A–Z 字母分類，按 ＋ 展開索引。"; };
@@ -680,9 +680,9 @@ private Button BuildModernIndex() {
             tree.Nodes.Clear(); nodes.Clear(); letters.Clear(); codePanel.SetCode(null); indexContext = ""; detail.Clear();
             status.Text = "已清除，請輸入查詢條件。"; query.Focus();
         };
-        browse.Click += (s, e) => {
+        browse.Click += async (s, e) => {
             query.Clear();
-            if (data != null) Install(data);
+            if (data != null) Install(data); else await LoadData();
             codePanel.SetCode(null);
             detail.Text = "從左側 A–Z 選擇主詞，或輸入關鍵字開始查詢。";
             status.Text = "瀏覽 A–Z 字母分類，按 ＋ 展開索引。";
@@ -730,7 +730,8 @@ private Button BuildModernIndex() {
             running ? "正在處理本機索引…" :
             noMatch ? "查無符合的索引\r\n試著縮短關鍵字，或改用全部索引關鍵字。" :
             "輸入關鍵字開始查詢\r\n也可選擇「瀏覽 A–Z」開啟完整索引。";
-        referenceButton.Enabled = false;
+        IndexEntry entry = tree.SelectedNode == null ? null : tree.SelectedNode.Tag as IndexEntry;
+        referenceButton.Enabled = entry != null && SeeReference.Target(entry.Name) != null;
     }
 
     protected override bool ProcessCmdKey(ref Message message, Keys keyData) {

@@ -73,6 +73,15 @@ public class LookupTests
             Assert.StartsWith("符合 2 筆／1 個主詞", status.Text);
             Desktop.Type(Desktop.Field<TextBox>(view, "query"), "nonexistent");
             Assert.StartsWith("符合 0 筆", status.Text);
+            Desktop.Type(Desktop.Field<TextBox>(view, "query"), "pain");
+            var tree = Desktop.Field<TreeView>(view, "tree");
+            tree.SelectedNode = tree.Nodes[0];
+            Desktop.Press(view, "複製");
+            Assert.StartsWith("已複製代碼 R52", status.Text);
+            Assert.True(Desktop.Field<Button>(view, "referenceButton").Enabled);
+            view.InvalidateCodes();
+            Desktop.Press(view, "瀏覽 A–Z");
+            Desktop.Pump(() => tree.Nodes.Count > 0);
             view.VerifyView("Diabetes");
             view.VerifySee();
         }
