@@ -65,7 +65,7 @@ class CodeSelectionPanel : Panel
         {
             if (String.IsNullOrEmpty(SelectedCode)) { return; }
             try { Clipboard.SetText(SelectedCode); copyCode.Text = "已複製"; }
-            catch (ExternalException) { MessageBox.Show("剪貼簿暫時忙碌，請再按一次複製。", "複製代碼"); }
+            catch (ExternalException) { copyCode.Text = "複製"; MessageBox.Show("剪貼簿暫時忙碌，請再按一次複製。", "複製代碼"); }
         };
         choices.SelectedIndexChanged += delegate
         {
