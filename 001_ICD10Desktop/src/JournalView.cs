@@ -56,7 +56,7 @@ class JournalView : UserControl {
       using (var f = asNote ? new HtmlEditorForm(null, JournalStore.ReadHtml(opened), AppData.S(opened.Row["title"])) : new HtmlEditorForm(opened, RefreshData)) f.ShowDialog(this);
     }
     catch(Exception ex){ if(!IsDisposed)MessageBox.Show(this,ex.Message,"編輯器開啟失敗"); }
-    finally{ if(!IsDisposed){ edit.Enabled=note.Enabled=current!=null; status.Text="共 "+total+" 篇，符合 "+count+" 篇。"; } }
+    finally{ if(!IsDisposed){ edit.Enabled=note.Enabled=current!=null&&current.Warning==""; status.Text=current!=null&&current.Warning!=""?current.Warning:"共 "+total+" 篇，符合 "+count+" 篇。"; } }
   }
   static ComboBox Choice(int width,params string[] items){ var c=new ComboBox{Width=width,DropDownStyle=ComboBoxStyle.DropDownList}; c.Items.AddRange(items);c.SelectedIndex=0;return c; }
   public void RefreshData(){ changing=true; var old=year.Text; year.Items.Clear();year.Items.Add("全部年份");foreach(DataRow r in JournalSql.Years(AppData.Journal).Rows)year.Items.Add(AppData.S(r[0]));year.SelectedIndex=Math.Max(0,year.Items.IndexOf(old));changing=false;Search(); }
